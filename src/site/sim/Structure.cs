@@ -133,7 +133,7 @@ namespace Puentes.Sim {
       if (!M.Brittle && !e.debris) {
         if (Nraw > tLim) { double dEps = (Nraw - tLim) / (kAxial * (1 + h)); e.plastic += dEps; e.kappa += dEps; Nraw -= kAxial * dEps; e.yielded = true; }
         else if (Nraw < -cLim && !M.tensionOnly) { double dEps = (-Nraw - cLim) / (kAxial * (1 + h)); e.plastic -= dEps; e.kappa += dEps; Nraw += kAxial * dEps; e.yielded = true; }
-        if (canBreak && e.kappa / e.L0 > M.ductility) Request(e, Nraw >= 0 ? BreakCause.TraccionDuctil : BreakCause.CompresionDuctil);
+        if (canBreak && e.kappa / e.L0 > M.ductility) Request(e, Nraw >= 0 ? BreakCause.Traccion : BreakCause.Compresion);
       }
       // --- Pandeo euleriano (no para cables/membranas) ---
       if (!M.tensionOnly) {
@@ -252,7 +252,7 @@ namespace Puentes.Sim {
         e.ratio += (ratioInst - e.ratio) * cr;
         if (e.ratio > e.peakRatio && GravityScale >= 1) e.peakRatio = e.ratio;
         if (!e.debris && !Unbreakable && !e.pendingBreak) {
-          if (M.Brittle) { if (read > 1.0) Request(e, rc > bt ? BreakCause.Flexion : (e.Nf >= 0 ? BreakCause.TraccionFragil : BreakCause.CompresionFragil)); }
+          if (M.Brittle) { if (read > 1.0) Request(e, rc > bt ? BreakCause.Flexion : (e.Nf >= 0 ? BreakCause.Traccion : BreakCause.Compresion)); }
           else if (!M.tensionOnly) {
             double raw = e.localMoment / Mel + bt * bt; // el momento de contacto acumula daño
             if (e.localMoment > 0 && raw > 1.0) {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace Puentes.Sim
 {
-    public enum WorldResult { Running, Won, Lost }
-
     /// <summary>Fase 2 headless: terreno + puente + vehículo + ciclo completo.</summary>
     public class World
     {
@@ -432,7 +430,7 @@ namespace Puentes.Sim
                 resultDelay += dt;
                 if (resultDelay > 1.2)
                 {
-                    Result = failed ? WorldResult.Lost : WorldResult.Won;
+                    Result = failed ? WorldResult.Failure : WorldResult.Success;
                     if (!failed) Message = "¡Todos los vehículos han cruzado!";
                 }
             }
