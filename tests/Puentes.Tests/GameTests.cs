@@ -179,7 +179,7 @@ namespace Puentes.Tests
             for (int i = 0; i < 60 && !g.Screen.Contains("SUPERADO") && !g.Screen.Contains("FALLIDA"); i++) g.Run(0.5f);
             Assert.Contains("¡PUENTE SUPERADO!", g.Screen);
             Assert.Contains("Han cruzado: 1 / 1", g.Screen);
-            Assert.Contains("★", g.Screen);
+            Assert.Contains("★★★", g.Screen);
             Assert.Contains("Siguiente nivel", g.Screen);
             ProgressFile p = Storage.LoadProgress();
             Assert.True(p.scores.Single(s => s.id == "n01").stars > 0);
@@ -192,6 +192,22 @@ namespace Puentes.Tests
             g.Click("Menú");
             g.Click("CAMPAÑA");
             Assert.DoesNotContain("Estrellas: 0 / 36", g.Screen);
+        }
+
+        [Fact]
+        public void G6_OverBudgetEarnsNoStars()
+        {
+            using var g = new GameSession();
+            g.OpenLevel(0);
+            g.Click("Plantilla");
+            g.Click("Celosía Pratt");                            // con barras de acero: cara
+            g.Click("PROBAR");
+            g.Click("×4");
+            for (int i = 0; i < 60 && !g.Screen.Contains("SUPERADO"); i++) g.Run(0.5f);
+            Assert.Contains("Cruzaron, pero te pasaste del presupuesto en $", g.Screen);
+            Assert.DoesNotContain("★", g.Screen);
+            Assert.Contains("Repetir", g.Screen);
+            Assert.Empty(Storage.LoadProgress().scores);
         }
 
         [Fact]
