@@ -177,8 +177,7 @@ namespace UnityEngine
         public AudioClip clip;
         public bool loop;
         public float volume = 1f, pitch = 1f;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = clip != null;
+        public void Play() { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 

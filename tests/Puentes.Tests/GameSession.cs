@@ -28,6 +28,12 @@ namespace Puentes.Tests
 
         public void Run(float seconds = 0.1f) => Loop.Run(seconds);
 
+        /// <summary>Corre hasta que la pantalla muestre alguno de los textos (30 s de juego como mucho).</summary>
+        public void RunUntil(params string[] texts)
+        {
+            for (int i = 0; i < 60 && !System.Array.Exists(texts, Screen.Contains); i++) Run(0.5f);
+        }
+
         public void Click(string text)
         {
             Assert.True(Loop.Click(text), "no está en pantalla: " + text + "\n" + Screen);

@@ -176,7 +176,7 @@ namespace Puentes.Tests
             g.Click("Vista 3D");
             Assert.Contains("Vista 2D (C)", g.Screen);
             g.Click("×4");
-            for (int i = 0; i < 60 && !g.Screen.Contains("SUPERADO") && !g.Screen.Contains("FALLIDA"); i++) g.Run(0.5f);
+            g.RunUntil("SUPERADO", "FALLIDA");
             Assert.Contains("¡PUENTE SUPERADO!", g.Screen);
             Assert.Contains("Han cruzado: 1 / 1", g.Screen);
             Assert.Contains("★★★", g.Screen);
@@ -185,9 +185,7 @@ namespace Puentes.Tests
             Assert.True(p.scores.Single(s => s.id == "n01").stars > 0);
 
             g.Click("Volver a construir");
-            Vector2 bar = g.At(1, 0);
-            g.Loop.Move(bar.x, bar.y);
-            g.Run();
+            g.Move(1, 0);
             Assert.Contains("Uso máximo en la última prueba:", g.Screen);
             g.Click("Menú");
             g.Click("CAMPAÑA");
@@ -203,7 +201,7 @@ namespace Puentes.Tests
             g.Click("Celosía Pratt");                            // con barras de acero: cara
             g.Click("PROBAR");
             g.Click("×4");
-            for (int i = 0; i < 60 && !g.Screen.Contains("SUPERADO"); i++) g.Run(0.5f);
+            g.RunUntil("SUPERADO", "FALLIDA");
             Assert.Contains("Cruzaron, pero te pasaste del presupuesto en $", g.Screen);
             Assert.DoesNotContain("★", g.Screen);
             Assert.Contains("Repetir", g.Screen);
@@ -221,7 +219,7 @@ namespace Puentes.Tests
             Assert.Contains("Tiempo: 0 s", g.Screen);
             g.Click("Seguir");
             g.Click("×4");
-            for (int i = 0; i < 60 && !g.Screen.Contains("FALLIDA"); i++) g.Run(0.5f);
+            g.RunUntil("SUPERADO", "FALLIDA");
             Assert.Contains("PRUEBA FALLIDA", g.Screen);
             Assert.Contains("Coche compacto cayó del puente", g.Screen);
             Assert.Contains("No se rompió ninguna barra", g.Screen);
