@@ -17,6 +17,11 @@ namespace Puentes.Tests
             foreach (string b in new[] { "CAMPAÑA", "Modo libre", "Laboratorio de materiales", "Garaje de vehículos", "Cómo jugar", "Salir" })
                 Assert.Contains(b, g.Screen);
             Assert.Contains("41 materiales de serie", g.Screen);
+            g.Run(3);                                                       // la demostración: el autobús ya circula
+            Transform bus = Engine.Objects.Find(o => o.transform.parent?.gameObject.name == "Autobús escolar").transform;
+            float x = bus.localPosition.x;
+            g.Run(1);
+            Assert.True(bus.localPosition.x > x + 1);
             g.Click("Salir");
             Assert.True(g.Loop.Quit);
         }
