@@ -15,8 +15,7 @@ namespace Player
     {
         public const float Step = 1f / 60f;
         readonly List<Event> events = new List<Event>();
-        readonly Dictionary<Coroutine, object> waiting = new Dictionary<Coroutine, object>();
-        readonly Dictionary<Coroutine, float> until = new Dictionary<Coroutine, float>();
+        readonly Dictionary<Coroutine, (object what, float until)> waiting = new Dictionary<Coroutine, (object, float)>();
         Vector2 mouse;
 
         public bool Quit { get; private set; }
@@ -78,9 +77,9 @@ namespace Player
             foreach (Coroutine c in Engine.Coroutines.ToList())
             {
                 if (!Engine.Objects.Contains(c.owner.gameObject)) { End(c); continue; }
-                waiting.TryGetValue(c, out object w);
-                bool ready = endOfFrame ? w is WaitForEndOfFrame
-                    : !(w is WaitForEndOfFrame) && (!(w is WaitForSecondsRealtime) || Time.unscaledTime >= until[c]);
+                waiting.TryGetValue(c, out var w);
+                bool ready = endOfFrame ? w.what is WaitForEndOfFrame
+                    : !(w.what is WaitForEndOfFrame) && (!(w.what is WaitForSecondsRealtime) || Time.unscaledTime >= w.until);
                 if (ready) Advance(c);
             }
         }
@@ -102,13 +101,12 @@ namespace Player
                 }
                 object y = top.Current;
                 if (y is IEnumerator sub) { c.stack.Push(sub); continue; }
-                waiting[c] = y;
-                if (y is WaitForSecondsRealtime r) until[c] = Time.unscaledTime + r.seconds;
+                waiting[c] = (y, y is WaitForSecondsRealtime r ? Time.unscaledTime + r.seconds : 0);
                 return;
             }
         }
 
-        void End(Coroutine c) { Engine.Coroutines.Remove(c); waiting.Remove(c); until.Remove(c); }
+        void End(Coroutine c) { Engine.Coroutines.Remove(c); waiting.Remove(c); }
 
         // ------------------------------------------------------------------ entrada (píxeles, y hacia abajo)
 
