@@ -135,11 +135,11 @@ namespace Player
             return true;
         }
 
-        public void Drag(float x1, float y1, float x2, float y2)
+        public void Drag(float x1, float y1, float x2, float y2, int button = 0)
         {
-            Send(EventType.MouseDown, new Vector2(x1, y1));
-            Send(EventType.MouseDrag, new Vector2(x2, y2));
-            Send(EventType.MouseUp, new Vector2(x2, y2));
+            Send(EventType.MouseDown, new Vector2(x1, y1), button);
+            Send(EventType.MouseDrag, new Vector2(x2, y2), button);
+            Send(EventType.MouseUp, new Vector2(x2, y2), button);
         }
 
         public void Move(float x, float y) => mouse = new Vector2(x, y);
@@ -159,31 +159,42 @@ namespace Player
 
         public string ScreenText() => string.Join("\n", Engine.Screen.Select(s => s.ToString()));
 
-        /// <summary>Una orden de entrada: click, rclick, drag, move, scroll, key, type, screen o quit.
-        /// Devuelve los segundos que espera la orden siguiente (wait).</summary>
+        /// <summary>Una orden de entrada: click, rclick, drag, rdrag, move, scroll, key, keydown, keyup, type, screen
+        /// o quit. Devuelve los segundos que espera la orden siguiente (wait); una orden mal escrita se avisa y no se hace.</summary>
         public float Command(string line)
         {
             string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0) return 0;
             string rest = line.Trim().Substring(w[0].Length).Trim();
             float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
+            KeyCode K() => Enum.Parse<KeyCode>(w[1], true);
             bool numbers = w.Skip(1).All(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _));
-            switch (w[0])
+            try
             {
-                case "click":
-                    if (numbers && w.Length == 3) Click(F(1), F(2));
-                    else if (!Click(rest)) Console.Error.WriteLine("No hay nada en pantalla con el texto: " + rest);
-                    break;
-                case "rclick": Click(F(1), F(2), 1); break;
-                case "drag": Drag(F(1), F(2), F(3), F(4)); break;
-                case "move": Move(F(1), F(2)); break;
-                case "scroll": Scroll(F(1), F(2), F(3)); break;
-                case "key": Key(Enum.Parse<KeyCode>(w[1], true), w.Contains("ctrl"), w.Contains("shift")); break;
-                case "type": Type(rest); break;
-                case "wait": return F(1);
-                case "screen": Console.WriteLine($"--- pantalla (t = {Time.unscaledTime:0.0} s) ---\n{ScreenText()}\n---"); break;
-                case "quit": Application.Quit(0); break;
-                default: Console.Error.WriteLine("Orden desconocida: " + line); break;
+                switch (w[0])
+                {
+                    case "click":
+                        if (numbers && w.Length == 3) Click(F(1), F(2));
+                        else if (!Click(rest)) Console.Error.WriteLine("No hay nada en pantalla con el texto: " + rest);
+                        break;
+                    case "rclick": Click(F(1), F(2), 1); break;
+                    case "drag": Drag(F(1), F(2), F(3), F(4)); break;
+                    case "rdrag": Drag(F(1), F(2), F(3), F(4), 1); break;
+                    case "move": Move(F(1), F(2)); break;
+                    case "scroll": Scroll(F(1), F(2), F(3)); break;
+                    case "key": Key(K(), w.Contains("ctrl"), w.Contains("shift")); break;
+                    case "keydown": Send(EventType.KeyDown, mouse, key: K()); break;
+                    case "keyup": Send(EventType.KeyUp, mouse, key: K()); break;
+                    case "type": Type(rest); break;
+                    case "wait": return F(1);
+                    case "screen": Console.WriteLine($"--- pantalla (t = {Time.unscaledTime:0.0} s) ---\n{ScreenText()}\n---"); break;
+                    case "quit": Application.Quit(0); break;
+                    default: Console.Error.WriteLine("Orden desconocida: " + line); break;
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine("Orden no entendida: " + line);
             }
             return 0;
         }

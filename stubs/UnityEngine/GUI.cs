@@ -36,7 +36,7 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
 
     public class GUIContent
     {
@@ -99,7 +99,7 @@ namespace UnityEngine
         static readonly Stack<(Vector2 offset, Rect? clip)> views = new Stack<(Vector2, Rect?)>();
         static Vector2 offset;
         static Rect? clip;
-        static int lastId;
+        static int lastId, lastPressable, pressed;   // lastPressable: botones y barras; pressed: donde empezó la pulsación
         static string nextName;
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         static readonly Regex Tags = new Regex("</?(b|i|size|color)(=[^>]*)?>");
@@ -107,7 +107,8 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             enabled = true; color = Color.white; matrix = Matrix4x4.identity;
-            views.Clear(); offset = Vector2.zero; clip = null; lastId = 0; nextName = null;
+            views.Clear(); offset = Vector2.zero; clip = null; lastId = lastPressable = 0; nextName = null;
+            if (Event.current.type == EventType.MouseDown) pressed = 0;
         }
 
         static Rect ToScreen(Rect r)
@@ -130,8 +131,6 @@ namespace UnityEngine
             Engine.drawing.Add(new ScreenItem { kind = kind, rect = s, text = text });
         }
 
-        public static void Label(Rect r, string text) => Label(r, text, skin.label);
-
         public static void Label(Rect r, string text, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(text)) Record("Label", ToScreen(r), text);
@@ -139,25 +138,30 @@ namespace UnityEngine
 
         public static void Box(Rect r, GUIContent content, GUIStyle style) { }
 
+        /// <summary>Se pulsa al soltar el botón izquierdo encima, si la pulsación empezó en él.</summary>
         public static bool Button(Rect r, string text, GUIStyle style)
         {
+            int id = ++lastPressable;
             Rect s = ToScreen(r);
             if (text.Length > 0) Record(enabled ? "Button" : "Button(-)", s, text);
             Event e = Event.current;
             if (!enabled || !Hit(s)) return false;
-            if (e.type == EventType.MouseDown) e.Use();
-            else if (e.type == EventType.MouseUp && e.button == 0) { e.Use(); return true; }
+            if (e.type == EventType.MouseDown) { pressed = id; e.Use(); }
+            else if (e.type == EventType.MouseUp && e.button == 0 && pressed == id) { e.Use(); return true; }
             return false;
         }
 
+        /// <summary>Se mueve al pulsar encima y con el arrastre que empezó en ella.</summary>
         public static float HorizontalSlider(Rect r, float value, float left, float right)
         {
+            int id = ++lastPressable;
             Rect s = ToScreen(r);
             Record("Slider", s, value.ToString("0.###", CultureInfo.InvariantCulture));
             Event e = Event.current;
-            if (enabled && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && e.button == 0 && Hit(s))
+            if (enabled && e.button == 0 && (e.type == EventType.MouseDown && Hit(s) || e.type == EventType.MouseDrag && pressed == id))
             {
                 value = left + (right - left) * Mathf.Clamp01((e.mousePosition.x - s.x) / s.width);
+                pressed = id;
                 e.Use();
             }
             return value;

@@ -15,7 +15,7 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         public static string persistentDataPath =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Puentes");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Puentes");
         public static int targetFrameRate = -1;
         public static bool isFocused => true;
 
@@ -28,16 +28,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message?.ToString(), Environment.StackTrace, LogType.Log);
         public static void LogWarning(object message)
         {
             Console.Error.WriteLine("Aviso: " + message);
             Application.Log(message?.ToString(), Environment.StackTrace, LogType.Warning);
-        }
-        public static void LogError(object message)
-        {
-            Console.Error.WriteLine("Error: " + message);
-            Application.Log(message?.ToString(), Environment.StackTrace, LogType.Error);
         }
     }
 
@@ -56,13 +50,12 @@ namespace UnityEngine
         public static int vSyncCount, antiAliasing;
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public readonly RuntimeInitializeLoadType loadType;
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
     public class WaitForSecondsRealtime

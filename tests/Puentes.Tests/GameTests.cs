@@ -116,6 +116,29 @@ namespace Puentes.Tests
             g.Loop.Send(EventType.MouseUp, new Vector2(700, 400), 2);
             g.Run();
             Assert.True(g.At(8, 0).x < zoomed.x - 50);            // arrastrar con el botón central desplaza
+
+            int members = g.Saved("n01").members.Count;
+            Vector2 bar = g.At(1, 0), panned = g.At(8, 0);
+            g.Loop.Drag(bar.x, bar.y, bar.x - 100, bar.y, 1);    // arrastrar con el botón derecho sobre una barra: desplaza y no borra
+            g.Run();
+            Assert.True(g.At(8, 0).x < panned.x - 50);
+            Assert.Equal(members, g.Saved("n01").members.Count);
+            panned = g.At(8, 0);
+            g.Loop.Command("keydown D");                         // tecla mantenida: la cámara avanza mientras dura
+            g.Run(1);
+            g.Loop.Command("keyup D");
+            g.Run();
+            Vector2 held = g.At(8, 0);
+            Assert.True(held.x < panned.x - 400);
+            g.Run(1);
+            Assert.Equal(held, g.At(8, 0));                      // soltada, se para
+
+            string cost = Engine.Screen.Find(s => s.text.Contains(" / $1.500")).text;
+            Vector2 clear = Engine.Screen.Find(s => s.text == "Borrar todo").rect.center;
+            g.Loop.Drag(900, 500, clear.x, clear.y);             // soltar sobre un botón que no se pulsó no lo pulsa
+            g.Run();
+            Assert.DoesNotContain("Puente borrado", g.Screen);
+            Assert.Contains(cost, g.Screen);
         }
 
         [Fact]
