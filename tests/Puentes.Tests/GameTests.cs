@@ -271,6 +271,12 @@ namespace Puentes.Tests
             MaterialDef mine = Storage.LoadMaterials().Single();
             Assert.Equal(900, mine.density);
             Assert.Equal("Mis materiales", mine.category);
+            g.Click("Madera de roble");
+            ScreenItem box = g.InRow("Densidad", "TextField");
+            g.Loop.Click(box.rect.center.x, box.rect.center.y);           // al tomar el foco: su valor, no lo tecleado antes
+            g.Loop.Type("0");
+            g.Run();
+            Assert.Equal("7200", g.InRow("Densidad", "TextField").text);
 
             g.Click("Inventar uno");
             g.Click("Duplicar");

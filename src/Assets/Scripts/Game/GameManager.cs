@@ -2208,6 +2208,7 @@ namespace Puentes.Game
                 if (typed != text && double.TryParse(typed.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
                     v = parsed;
             }
+            else fieldText.Remove(key);                       // al perder el foco se olvida lo tecleado
             return v;
         }
 
