@@ -254,6 +254,14 @@ namespace Puentes.Tests
             car.Sync();
             Body b = w.Vehicles[0].bodies[0];
             Assert.Equal(new Vector3((float)b.p.x, (float)b.p.y, 0), Engine.Objects.Find(o => o.transform.parent == car.Root.transform).transform.localPosition);
+            view.Begin(); view.DrawWorld(w.S, true, null, l); view.End();    // tras avanzar: cada barra entre sus nodos, del color de su esfuerzo
+            foreach (Element e in w.S.Elements.Where(e => !e.mat.drivable && !e.debris && !e.buckled && e.bowMax <= 0.01))
+            {
+                Vec2d m = (w.S.Nodes[e.a].p + w.S.Nodes[e.b].p) / 2;
+                Assert.Contains(Engine.Objects, o => o.activeSelf && o.transform.parent == root
+                    && Math.Abs(o.transform.localPosition.x - m.x) < 1e-3 && Math.Abs(o.transform.localPosition.y - m.y) < 1e-3
+                    && o.GetComponent<MeshRenderer>().sharedMaterial.values["_Color"].Equals(StructureView.StressColor(e.ratio)));
+            }
 
             var fx = new Effects(root);
             Assert.Equal(2, UnityEngine.Object.FindObjectsByType<AudioSource>().Count(s => s.clip != null && s.clip.data.Any(x => x != 0)));
