@@ -111,9 +111,7 @@ namespace Puentes.Tests
             g.Run();
             Vector2 zoomed = g.At(8, 0);
             Assert.True(zoomed.x > before.x + 10);
-            g.Loop.Send(EventType.MouseDown, new Vector2(800, 400), 2);
-            g.Loop.Send(EventType.MouseDrag, new Vector2(700, 400), 2);
-            g.Loop.Send(EventType.MouseUp, new Vector2(700, 400), 2);
+            g.Loop.Drag(800, 400, 700, 400, 2);
             g.Run();
             Assert.True(g.At(8, 0).x < zoomed.x - 50);            // arrastrar con el botón central desplaza
 

@@ -239,11 +239,12 @@ namespace Puentes.Tests
             var root = new GameObject("raiz").transform;
             var view = new StructureView(root);
             int Shown() => Engine.Objects.Count(o => o.activeSelf && o.transform.parent == root);
-            view.Begin(); view.DrawWorld(w.S, true, null, l); view.End();
+            void Draw() { view.Begin(); view.DrawWorld(w.S, true, null, l); view.End(); }
+            Draw();
             int first = Shown();
             Assert.Equal(2 * w.S.Elements.Count(e => !e.mat.drivable) + 3 * w.S.Elements.Count(e => e.mat.drivable) + 2 * w.S.Nodes.Count
                          + w.S.Nodes.Count(n => n.p.y <= 0.05), first);
-            view.Begin(); view.DrawWorld(w.S, true, null, l); view.End();
+            Draw();
             Assert.Equal(first, Shown());                                     // la piscina reutiliza los objetos
 
             new SceneryView(root).Build(l);
@@ -254,7 +255,7 @@ namespace Puentes.Tests
             car.Sync();
             Body b = w.Vehicles[0].bodies[0];
             Assert.Equal(new Vector3((float)b.p.x, (float)b.p.y, 0), Engine.Objects.Find(o => o.transform.parent == car.Root.transform).transform.localPosition);
-            view.Begin(); view.DrawWorld(w.S, true, null, l); view.End();    // tras avanzar: cada barra entre sus nodos, del color de su esfuerzo
+            Draw();                                                           // tras avanzar: cada barra entre sus nodos, del color de su esfuerzo
             foreach (Element e in w.S.Elements.Where(e => !e.mat.drivable && !e.debris && !e.buckled && e.bowMax <= 0.01))
             {
                 Vec2d m = (w.S.Nodes[e.a].p + w.S.Nodes[e.b].p) / 2;
