@@ -137,6 +137,13 @@ namespace Puentes.Tests
             g.Run();
             Assert.DoesNotContain("Puente borrado", g.Screen);
             Assert.Contains(cost, g.Screen);
+
+            UnityEngine.Screen.width = 1000;                     // ventana estrecha: la interfaz se escala por el ancho
+            g.Run();
+            g.Key(KeyCode.Home);
+            g.Run(2);
+            float palette = 306f * 1000 / 1360;
+            Assert.InRange(g.At(4, 0).x, (1000 + palette) / 2 - 3, (1000 + palette) / 2 + 3);   // el hueco, centrado a la derecha de la paleta
         }
 
         [Fact]

@@ -984,7 +984,7 @@ namespace Puentes.Game
         void FrameLevel()
         {
             float aspect = (float)Screen.width / Mathf.Max(1, Screen.height);
-            float screenH = Screen.height / 900f * PaletteWidth;       // paleta en píxeles reales
+            float screenH = ui * PaletteWidth;                         // paleta en píxeles reales
             float usable = Mathf.Max(0.4f, 1f - screenH / Screen.width);
             float worldW = (float)level.gap + 9f;
             camZoom = Mathf.Clamp(Mathf.Max(worldW / (2f * aspect * usable), 8f), 5f, 60f);
