@@ -150,12 +150,12 @@ namespace Puentes.Game
             b.Box(new Vector3(x0, top - 0.35f, -2.5f), new Vector3(x1, top, 2.5f), fenceColor); // verja junto al tablero
             for (float x = Mathf.Ceil(x0 / 3f) * 3; x < x1 - 1.5f; x += 3f)
                 b.Box(new Vector3(x, top, -0.07f), new Vector3(x + 1.4f, top + 0.006f, 0.07f), new Color(0.95f, 0.85f, 0.35f));
-            float star = left ? x1 : x0, dir = left ? -1 : 1;
+            float edge = left ? x1 : x0, dir = left ? -1 : 1;
             for (float z = top - 1.2f; z > bottom + 20; z -= 1.1f + (float)rng.NextDouble())
             {
                 float h = 0.15f + (float)rng.NextDouble() * 0.35f;
                 var c = earth * (0.75f + (float)rng.NextDouble() * 0.45f); c.a = 1f;
-                float a = star, af = star + dir * (3f + (float)rng.NextDouble() * 12f);
+                float a = edge, af = edge + dir * (3f + (float)rng.NextDouble() * 12f);
                 b.Box(new Vector3(Mathf.Min(a, af), z, -9.03f), new Vector3(Mathf.Max(a, af), z + h, -9), c);
             }
         }

@@ -766,9 +766,9 @@ namespace Puentes.Game
             BridgeDesign loaded = Storage.LoadDesign(level.id, 2);
             check("guardar y cargar", saved && loaded != null && loaded.members.Count == design.members.Count &&
                 Math.Abs(loaded.Cost() - design.Cost()) < 0.01);
-            int before2 = custom.Count;
+            int customCount = custom.Count;
             custom = Storage.LoadMaterials();
-            check("los materiales propios persisten", before2 > 0 && custom.Count == before2);
+            check("los materiales propios persisten", customCount > 0 && custom.Count == customCount);
             HandleInput(new Event { type = EventType.KeyDown, keyCode = KeyCode.Space }, false);
             check("Espacio inicia la prueba", mode == Mode.Sim);
             HandleInput(new Event { type = EventType.KeyDown, keyCode = KeyCode.Space }, false);
@@ -984,12 +984,12 @@ namespace Puentes.Game
         void FrameLevel()
         {
             float aspect = (float)Screen.width / Mathf.Max(1, Screen.height);
-            float screenH = ui * PaletteWidth;                         // paleta en píxeles reales
-            float usable = Mathf.Max(0.4f, 1f - screenH / Screen.width);
+            float palettePixels = ui * PaletteWidth;                   // paleta en píxeles reales
+            float usable = Mathf.Max(0.4f, 1f - palettePixels / Screen.width);
             float worldW = (float)level.gap + 9f;
             camZoom = Mathf.Clamp(Mathf.Max(worldW / (2f * aspect * usable), 8f), 5f, 60f);
             float wpp = camZoom * 2f / Screen.height;                  // metros por píxel
-            camTarget = new Vector2((float)level.gap / 2f - screenH * 0.5f * wpp,
+            camTarget = new Vector2((float)level.gap / 2f - palettePixels * 0.5f * wpp,
                                     (float)(level.rightY / 2) - 1.5f);
         }
 
@@ -1705,9 +1705,9 @@ namespace Puentes.Game
                 Rect card = new Rect(left + (i % 4) * colW, 106 + (i / 4) * rowH, colW - 16, rowH - 16);
                 GUI.Box(card, GUIContent.none, sCard);
                 LevelScore best = progress.scores.Find(s => s.id == l.id);
-                int stars2 = best != null ? best.stars : 0;
+                int levelStars = best != null ? best.stars : 0;
                 GUI.Label(new Rect(card.x + 14, card.y + 8, card.width - 28, 28), "<b>" + l.name + "</b>", sLabel);
-                GUI.Label(new Rect(card.x + 14, card.y + 34, card.width - 28, 26), Stars(stars2), sTitle);
+                GUI.Label(new Rect(card.x + 14, card.y + 34, card.width - 28, 26), Stars(levelStars), sTitle);
                 List<string> names = new List<string>();
                 foreach (string id in l.vehicles) names.Add(FindVehicle(id).name);
                 GUI.Label(new Rect(card.x + 14, card.y + 64, card.width - 28, 54), string.Join(", ", names), sWrap);

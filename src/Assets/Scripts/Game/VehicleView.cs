@@ -315,17 +315,17 @@ namespace Puentes.Game
                 case BodyStyle.Bici: // cuadro de bici: triángulo de tubos
                     {
                         float fx = L * .34f; // distancia del centro a cada rueda
-                        var frontW = new Vector2(-fx, -.55f);
-                        var rearW = new Vector2(fx, -.55f);
-                        var platoM = new Vector2(-.05f, -.5f);
+                        var rearW = new Vector2(-fx, -.55f);
+                        var frontW = new Vector2(fx, -.55f);
+                        var crank = new Vector2(-.05f, -.5f);
                         var seat = new Vector2(-.22f, .02f);
                         var head = new Vector2(.35f, .02f);
-                        Bar(paint, frontW, platoM, .05f, .030f);
-                        Bar(paint, platoM, seat, .05f, .031f);
-                        Bar(paint, seat, frontW, .05f, .032f);
-                        Bar(paint, platoM, head, .05f, .033f);
+                        Bar(paint, rearW, crank, .05f, .030f);
+                        Bar(paint, crank, seat, .05f, .031f);
+                        Bar(paint, seat, rearW, .05f, .032f);
+                        Bar(paint, crank, head, .05f, .033f);
                         Bar(paint, seat, head, .05f, .034f);
-                        Bar(paint, head, rearW, .05f, .035f);
+                        Bar(paint, head, frontW, .05f, .035f);
                         Bar(Dark, head, head + new Vector2(-.04f, .18f), .05f, .2f); // potencia
                         Rider(Dark, -.14f, .38f);
                         break;

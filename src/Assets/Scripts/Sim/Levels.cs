@@ -56,12 +56,12 @@ namespace Puentes.Sim
         public void BuildTerrain(Terrain t)
         {
             t.Boxes.Clear();
-            double fund = -depth;
-            t.Boxes.Add(new Box(-120, fund - 12, 0, 0));
-            t.Boxes.Add(new Box(gap, fund - 12, gap + 120, rightY));
-            t.Boxes.Add(new Box(0, fund - 12, gap, fund));
+            double bedTop = -depth;
+            t.Boxes.Add(new Box(-120, bedTop - 12, 0, 0));
+            t.Boxes.Add(new Box(gap, bedTop - 12, gap + 120, rightY));
+            t.Boxes.Add(new Box(0, bedTop - 12, gap, bedTop));
             for (int i = 0; i < pierX.Length; i++)
-                t.Boxes.Add(new Box(pierX[i] - 0.6, fund, pierX[i] + 0.6, pierY[i]));
+                t.Boxes.Add(new Box(pierX[i] - 0.6, bedTop, pierX[i] + 0.6, pierY[i]));
             t.WaterLevel = waterY;
             t.QuakeAmplitude = quake;
             t.QuakeFrequency = 1.6;

@@ -164,22 +164,22 @@ namespace Puentes.Sim {
       }
       // --- Amortiguamiento axial (los cables flojos no amortiguan) ---
       double eff = A.anchored ? B.mEff : (B.anchored ? A.mEff : (A.mEff * B.mEff) / (A.mEff + B.mEff));
-      double Npos = 0;
-      if (!M.tensionOnly || Nraw > 0) Npos = 2.0 * M.damping * System.Math.Sqrt(kAxial * eff) * vrel;
-      double N = Nraw + Npos;
+      double Ndamp = 0;
+      if (!M.tensionOnly || Nraw > 0) Ndamp = 2.0 * M.damping * System.Math.Sqrt(kAxial * eff) * vrel;
+      double N = Nraw + Ndamp;
       if (M.tensionOnly && N < 0) N = 0; // un cable nunca empuja
       // --- Flexión en las uniones (rótulas agotables) ---
       double M1 = 0, M2 = 0, elA = 0, elB = 0;
       {
-        double Wres = System.Math.Min(M.SigmaT, M.SigmaC);
+        double sigmaMin = System.Math.Min(M.SigmaT, M.SigmaC);
         double Wel = e.sec.inertia / (e.sec.depth / 2);
-        double Mel = Wres * (M.Brittle ? Wel : e.sec.plasticModulus);
+        double Mel = sigmaMin * (M.Brittle ? Wel : e.sec.plasticModulus);
         if (fA || fB) {
           double EI = M.E * e.sec.inertia;
           // rotación de cada extremo respecto de la cuerda, descontando la rotación plástica
-          double diffWow = MathD.WrapAngle(System.Math.Atan2(d.y, d.x) - e.beta0);
-          double rotA = MathD.WrapAngle(A.theta - e.offA - diffWow) - e.plasticRotA;
-          double rotB = MathD.WrapAngle(B.theta - e.offB - diffWow) - e.plasticRotB;
+          double chordRot = MathD.WrapAngle(System.Math.Atan2(d.y, d.x) - e.beta0);
+          double rotA = MathD.WrapAngle(A.theta - e.offA - chordRot) - e.plasticRotA;
+          double rotB = MathD.WrapAngle(B.theta - e.offB - chordRot) - e.plasticRotB;
           double k0 = EI / e.L0;
           double a0, b0, ka0, kb0;
           if (fA && fB) { a0 = k0 * (4 * rotA + 2 * rotB); b0 = k0 * (2 * rotA + 4 * rotB); ka0 = kb0 = 4 * k0; }
@@ -203,9 +203,9 @@ namespace Puentes.Sim {
             if (canBreak && e.rotAccum > limAngle) Request(e, BreakCause.Flexion);
           }
           double omRel = Vec2d.Dot(dv, nrm) / L;
-          double extra = 2 * M.damping * System.Math.Sqrt(ka0 * A.jEff);
+          double extraA = 2 * M.damping * System.Math.Sqrt(ka0 * A.jEff);
           double extraB = 2 * M.damping * System.Math.Sqrt(kb0 * B.jEff);
-          M1 = a0 + (fA ? extra * (A.omega - omRel) : 0);
+          M1 = a0 + (fA ? extraA * (A.omega - omRel) : 0);
           M2 = b0 + (fB ? extraB * (B.omega - omRel) : 0);
           elA = a0; elB = b0;
         }
@@ -246,13 +246,13 @@ namespace Puentes.Sim {
         double Mel = System.Math.Min(M.SigmaT, M.SigmaC) * (M.Brittle ? Wel : e.sec.plasticModulus);
         double rc = M.tensionOnly ? 0 : (e.Mf + e.localMoment) / Mel;
         double bt = System.Math.Abs(e.Nf) / nRes;
-        double read = bt + rc;
-        double ratioInst = System.Math.Max(ratio, read);
+        double combined = bt + rc;
+        double ratioInst = System.Math.Max(ratio, combined);
         if (e.buckled) ratioInst = System.Math.Max(ratioInst, 1.0);
         e.ratio += (ratioInst - e.ratio) * cr;
         if (e.ratio > e.peakRatio && GravityScale >= 1) e.peakRatio = e.ratio;
         if (!e.debris && !Unbreakable && !e.pendingBreak) {
-          if (M.Brittle) { if (read > 1.0) Request(e, rc > bt ? BreakCause.Flexion : (e.Nf >= 0 ? BreakCause.Traccion : BreakCause.Compresion)); }
+          if (M.Brittle) { if (combined > 1.0) Request(e, rc > bt ? BreakCause.Flexion : (e.Nf >= 0 ? BreakCause.Traccion : BreakCause.Compresion)); }
           else if (!M.tensionOnly) {
             double raw = e.localMoment / Mel + bt * bt; // el momento de contacto acumula daño
             if (e.localMoment > 0 && raw > 1.0) {

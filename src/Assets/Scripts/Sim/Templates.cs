@@ -63,9 +63,9 @@ namespace Puentes.Sim {
             d.AddMember(top[0], low[1], bar, thick);
             d.AddMember(low[n - 1], top[n], bar, thick);
             for (int i = 1; i + 1 < n; i++) {
-              bool second = i < n / 2;
-              if (type == "Pratt") d.AddMember(second ? top[i] : top[i + 1], second ? low[i + 1] : low[i], bar, thick);
-              else d.AddMember(second ? low[i] : top[i], second ? top[i + 1] : low[i + 1], bar, thick);
+              bool leftHalf = i < n / 2;
+              if (type == "Pratt") d.AddMember(leftHalf ? top[i] : top[i + 1], leftHalf ? low[i + 1] : low[i], bar, thick);
+              else d.AddMember(leftHalf ? low[i] : top[i], leftHalf ? top[i + 1] : low[i + 1], bar, thick);
             }
             if (level.lowAnchors && side < 0) { TieLow(d, a0.x, low[1], bar, thick); TieLow(d, a1.x, low[n - 1], bar, thick); }
           }

@@ -58,9 +58,9 @@ namespace Puentes.Sim
                 double maxEnd = -def.bodies[0].length * 0.5;
                 for (int i = 1; i < def.bodies.Count; i++)
                 {
-                    var def = this.def.bodies[i];
-                    total += def.hitchParent - def.hitchSelf;
-                    maxEnd = Math.Min(maxEnd, total - def.length * 0.5);
+                    var b = def.bodies[i];
+                    total += b.hitchParent - b.hitchSelf;
+                    maxEnd = Math.Min(maxEnd, total - b.length * 0.5);
                 }
                 return -maxEnd;
             }
@@ -271,10 +271,10 @@ namespace Puentes.Sim
                         double brake = alive && targetSpeed > 0.3
                             ? wheelInertia * 0.20
                             : wheelInertia * 60.0;
-                        double springTorque = MathD.Clamp(-w.spin * brake, -total * rad * 5.0, total * rad * 5.0);
-                        w.torque += springTorque;
+                        double brakeTorque = MathD.Clamp(-w.spin * brake, -total * rad * 5.0, total * rad * 5.0);
+                        w.torque += brakeTorque;
                         if (!alive || targetSpeed <= 0.3)
-                            b.torque += springTorque;
+                            b.torque += brakeTorque;
                     }
                 }
             }
