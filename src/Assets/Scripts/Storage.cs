@@ -48,8 +48,7 @@ namespace Puentes.Game
             {
                 string path = PathOf(rel);
                 if (!System.IO.File.Exists(path)) return null;
-                var obj = JsonUtility.FromJson<T>(System.IO.File.ReadAllText(path));
-                return obj;
+                return JsonUtility.FromJson<T>(System.IO.File.ReadAllText(path));
             }
             catch (Exception e)
             {

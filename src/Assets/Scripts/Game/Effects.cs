@@ -85,7 +85,7 @@ namespace Puentes.Game
         {
             var c = new Color(e.mat.r, e.mat.g, e.mat.b);
             for (int s = -1; s <= 1; s += 2)
-                Burst(new Vector3((float)e.pos.x, (float)e.pos.y, s * 2.25f), c, 12, 4.5f, e.mat.drivable ? 0.2f : 0.13f, 2.2f);
+                Burst(new Vector3((float)e.pos.x, (float)e.pos.y, s * StructureView.HalfWidth), c, 12, 4.5f, e.mat.drivable ? 0.2f : 0.13f, 2.2f);
             Play(e.mat.tensionOnly ? snap : crack, 0.9f);
         }
 

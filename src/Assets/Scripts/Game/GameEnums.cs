@@ -1,6 +1,3 @@
-using Puentes.Sim;
-using UnityEngine;
-
 namespace Puentes.Game
 {
     public enum Mode { Menu, Levels, Build, Sim }

@@ -521,7 +521,7 @@ namespace Puentes.Game
                 MaterialDef mat = design.Material(m.mat);
                 if (mat == null) continue;
                 structureView.Member(design.nodes[m.a].P, design.nodes[m.b].P, mat, m.thick, 0,
-                    haveUsage ? (Color?)StructureView.StressColor(lastUsage[i]) : null, i == highlightMember);
+                    haveUsage ? StructureView.StressColor(lastUsage[i]) : null, i == highlightMember);
             }
             for (int i = 0; i < design.nodes.Count; i++)
             {
@@ -1022,7 +1022,7 @@ namespace Puentes.Game
             pending = false;
             panel = Panel.None;
             mode = Mode.Sim;
-            world = MakeWorld(level, design, IsSandbox ? (IList<string>)sandboxQueue : level.vehicles);
+            world = MakeWorld(level, design, IsSandbox ? sandboxQueue : level.vehicles);
             if (IsSandbox)
             {
                 world.SpeedMultiplier = sandboxSpeed;
@@ -1401,7 +1401,7 @@ namespace Puentes.Game
             }
             info("Alargamiento elástico", Num(probe.SigmaT / probe.E * 100) + " %");
             info("Resist. específica", Num(probe.SigmaT / probe.density / 1000) + " kN·m/kg");
-            info("Longitud de rotura", Num(probe.SigmaT / (probe.density * 9.81) / 1000) + " km"); // al colgarse de sí misma
+            info("Longitud de rotura", Num(probe.SigmaT / (probe.density * Structure.G) / 1000) + " km"); // al colgarse de sí misma
             info("Comportamiento", probe.Brittle ? "frágil" : "dúctil");
             if (Button(new Rect(ix, iy + 534, 284, 44), "Guardar", false, sGreen)) SaveEdit();
             if (Button(new Rect(ix, iy + 586, 284, 44), mode == Mode.Build ? "Usar en el puente" : "Guardar y elegir"))
@@ -1457,9 +1457,8 @@ namespace Puentes.Game
                 {
                     fx.Click();
                     garageSelected = d.id;
-                    int custom2 = d.custom ? int.Parse(d.id.Substring(6)) : -1;
-                    specIndex = custom2;
-                    spec = custom2 >= 0 ? JsonUtility.FromJson<CustomVehicleSpec>(JsonUtility.ToJson(customVehicles[custom2])) : null;
+                    specIndex = d.custom ? int.Parse(d.id.Substring(6)) : -1;
+                    spec = specIndex >= 0 ? JsonUtility.FromJson<CustomVehicleSpec>(JsonUtility.ToJson(customVehicles[specIndex])) : null;
                     GUIUtility.keyboardControl = 0;
                 }
                 Fill(new Rect(row.x + 8, row.y + 9, 15, 15), new Color(d.r, d.g, d.b));

@@ -317,7 +317,7 @@ namespace Puentes.Sim {
       Vec2d vel = Vec2d.Lerp(A.v, B.v, u);
       int n1 = AddNode(pos, false, false); int n2 = AddNode(pos, false, false);
       Nodes[n1].v = vel - nrm * 0.15; Nodes[n2].v = vel + nrm * 0.15; // los extremos rotos se separan
-      int tipEnd = e.b; double Lold = e.L0; Vec2d dOld = d; double phiNew = System.Math.Atan2(dOld.y, dOld.x);
+      int tipEnd = e.b; double Lold = e.L0; double phiNew = System.Math.Atan2(d.y, d.x);
       // Escombro: el tramo desprendido conserva la sección
       var shard = new Element { a = n2, b = tipEnd, mat = e.mat, thickness = e.thickness, sec = e.sec,
         L0 = System.Math.Max(0.05, Lold * (1 - u)), beta0 = phiNew, offA = 0, offB = Nodes[tipEnd].theta,

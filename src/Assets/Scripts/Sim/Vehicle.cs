@@ -150,7 +150,7 @@ namespace Puentes.Sim
                 foreach (var w in body.wheels) pts.Add(w.def.x);
                 bool hasHook = i > 0;
                 if (hasHook) pts.Add(body.def.hitchSelf);
-                double total = body.mass * 9.81;
+                double total = body.mass * Structure.G;
                 double moment = 0;
                 if (i + 1 < bodies.Count)
                 {
@@ -178,10 +178,10 @@ namespace Puentes.Sim
                     w.travel = Math.Max(0.05, w.def.radius * 0.35);
                     double settle = Math.Max(0.03, w.def.radius * 0.22);
                     w.k = load / settle;
-                    double sprungMass = load / 9.81;
+                    double sprungMass = load / Structure.G;
                     w.c = 0.9 * Math.Sqrt(w.k * sprungMass);
                     // Neumático: deforma ~5 % de su radio bajo su carga total, con un poco de amortiguamiento.
-                    double totalLoad = load + w.def.mass * 9.81;
+                    double totalLoad = load + w.def.mass * Structure.G;
                     w.kTire = totalLoad / Math.Max(0.012, w.def.radius * 0.05);
                     w.cTire = 0.5 * Math.Sqrt(w.kTire * w.def.mass);
                     w.p.y -= totalLoad / w.kTire;
@@ -189,7 +189,7 @@ namespace Puentes.Sim
                 // El cuerpo parte ya hundido lo que se deforman, de media, sus neumáticos.
                 double sag = 0; int cnt = 0;
                 foreach (var w in bodies[i].wheels)
-                { sag += (w.preload + w.def.mass * 9.81) / w.kTire; cnt++; }
+                { sag += (w.preload + w.def.mass * Structure.G) / w.kTire; cnt++; }
                 if (cnt > 0) bodies[i].p.y -= sag / cnt;
             }
         }
@@ -200,11 +200,11 @@ namespace Puentes.Sim
         {
             foreach (var b in bodies)
             {
-                b.f = new Vec2d(0, -b.mass * 9.81);
+                b.f = new Vec2d(0, -b.mass * Structure.G);
                 b.torque = 0;
                 foreach (var w in b.wheels)
                 {
-                    w.f = new Vec2d(0, -w.def.mass * 9.81);
+                    w.f = new Vec2d(0, -w.def.mass * Structure.G);
                     w.torque = 0;
                     w.normalForce = 0;
                 }
@@ -255,9 +255,9 @@ namespace Puentes.Sim
                         // Tracción: par proporcional a la diferencia de giro respecto al objetivo,
                         // limitado por el agarre y la potencia del motor.
                         double wheelSpeedTarget = targetSpeed / rad;
-                        double tractionMax = total * 9.81 * 0.45 * def.grip / drivenCount * rad;
+                        double tractionMax = total * Structure.G * 0.45 * def.grip / drivenCount * rad;
                         double engineMax = def.powerKW * 1000 / drivenCount / Math.Max(2.0, Math.Abs(w.spin));
-                        tractionMax = Math.Min(tractionMax, Math.Max(engineMax, total * 9.81 * 0.12 / drivenCount * rad));
+                        tractionMax = Math.Min(tractionMax, Math.Max(engineMax, total * Structure.G * 0.12 / drivenCount * rad));
                         double driveTorque = MathD.Clamp((wheelSpeedTarget - w.spin) * wheelInertia * 120.0,
                                                          -tractionMax, tractionMax);
                         w.torque += driveTorque;
@@ -302,7 +302,7 @@ namespace Puentes.Sim
                 if (terrain.WaterLevel + 0.5 > b.p.y)
                 {
                     double submerged = MathD.Clamp((terrain.WaterLevel + 0.5 - b.p.y) / 1.5, 0, 1);
-                    b.f.y += b.mass * 9.81 * 0.55 * submerged; // flotación
+                    b.f.y += b.mass * Structure.G * 0.55 * submerged; // flotación
                     b.f -= b.v * (b.mass * 2.5 * submerged);   // arrastre en agua
                     b.torque -= b.omega * b.inertia * 2.0 * submerged;
                 }
@@ -316,7 +316,7 @@ namespace Puentes.Sim
                     if (w.p.y < terrain.WaterLevel)
                     {
                         w.f -= w.v * (w.def.mass * 3.0);
-                        w.f.y += w.def.mass * 9.81 * 0.5;
+                        w.f.y += w.def.mass * Structure.G * 0.5;
                     }
                     w.v += w.f * (dt / w.def.mass);
                     double sp2 = w.v.LengthSq;

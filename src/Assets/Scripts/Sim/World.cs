@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Puentes.Sim
 {
-    /// <summary>Fase 2 headless: terreno + puente + vehículo + ciclo completo.</summary>
+    /// <summary>Sin gráficos: terreno + puente + vehículo + ciclo completo.</summary>
     public class World
     {
         public readonly Structure S = new Structure();
@@ -74,7 +74,7 @@ namespace Puentes.Sim
             if (done >= maxSteps) accumulator = 0;
         }
 
-        // ---------------------------------------------------------- 1 substep
+        // ---------------------------------------------------------- substep
 
         public void SubStep()
         {
@@ -166,7 +166,7 @@ namespace Puentes.Sim
                     road.Add(S.Elements[i]);
         }
 
-        // ---------------------------------------------------------- 2 particle contacts
+        // ---------------------------------------------------------- contacts
 
         struct Contact
         {
@@ -425,7 +425,7 @@ namespace Puentes.Sim
             foreach (var v in Vehicles)
                 if (v.state != VehicleState.Arrived) allResolved = false;
 
-            if ((failed || (allSpawned && allResolved)))
+            if (failed || (allSpawned && allResolved))
             {
                 resultDelay += dt;
                 if (resultDelay > 1.2)
