@@ -1,7 +1,6 @@
 // Sustituto del API de Unity (UnityEngine): IMGUI. Los controles responden al ratón y al teclado como los usa
 // el juego y, en cada repintado, cada etiqueta, botón, cuadro de texto y barra deslizante queda anotado como
 // una línea de la pantalla (tipo, rectángulo en píxeles y texto sin etiquetas de formato).
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
